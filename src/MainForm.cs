@@ -130,6 +130,7 @@ namespace BugReporter
         var lastProgress = 0;
         var total = stream.Length;
         string sessionId = null;
+        string filename = prefix + "_" + System.IO.Path.GetFileName(filePath);
 
         while (readOffset < total)
         {
@@ -140,12 +141,16 @@ namespace BugReporter
             {
               var res = await client.Files.UploadSessionStartAsync(false, null, memStream);
               sessionId = res.SessionId;
+              // A sample of one chunk is finished at once, with an empty body.
+              if (bytesRead >= total)
+              {
+                await client.Files.UploadSessionFinishAsync(new UploadSessionCursor(sessionId, (ulong) bytesRead), new CommitInfo(folder + "/" + filename), System.IO.Stream.Null);
+              }
             }
             else
             {
               // The cursor offset is the count of bytes already sent.
               var cursor = new UploadSessionCursor(sessionId, (ulong) (readOffset));
-              string filename = prefix + "_" + System.IO.Path.GetFileName(filePath);
               if (readOffset + bytesRead >= total)
               {
                 await client.Files.UploadSessionFinishAsync(cursor, new CommitInfo(folder + "/" + filename), memStream);
