@@ -95,13 +95,13 @@ namespace BugReporter.Tests
       ((Button) form.Controls["buttonSubmit"]).PerformClick();
     }
 
-    // The single report stored, checked for its folder and name, and its text.
+    // The path of the single report stored, checked for its folder and name.
     string StoredReport()
     {
       var report = Directory.GetFiles(Samples, "*.txt", SearchOption.AllDirectories).Single();
       Assert.Contains(Path.GetDirectoryName(report), FolderNames());
       Assert.Matches("^[0-9a-f-]{10}\\.txt$", Path.GetFileName(report));
-      return File.ReadAllText(report);
+      return report;
     }
 
     [Fact]
@@ -156,7 +156,7 @@ namespace BugReporter.Tests
       }
       Run(form => Submit(form, "someone@example.com", "It crashes\non start"));
       Assert.Equal(new[] { ": Thanks for your report/suggestion!" }, boxes);
-      Assert.Equal("someone@example.com\nIt crashes\non start", StoredReport());
+      Assert.Equal("someone@example.com\nIt crashes\non start", File.ReadAllText(StoredReport()));
     }
 
     [Theory]
@@ -176,8 +176,8 @@ namespace BugReporter.Tests
         Submit(form, "", "Wrong colours", sample);
       });
       Assert.Equal(new[] { ": Thanks for your report/suggestion!" }, boxes);
-      Assert.Equal("\nWrong colours", StoredReport());
-      var report = Directory.GetFiles(Samples, "*.txt", SearchOption.AllDirectories).Single();
+      var report = StoredReport();
+      Assert.Equal("\nWrong colours", File.ReadAllText(report));
       Assert.Equal(bytes, File.ReadAllBytes(Path.ChangeExtension(report, null) + "_my sample.mp4"));
       Assert.Equal(100, progress.Value);
     }
@@ -213,7 +213,7 @@ namespace BugReporter.Tests
       Assert.StartsWith("Error: Unexpected exception: ", boxes[0]);
       Assert.StartsWith("Error: Create sample folder failed: path/conflict/file", boxes[1]);
       Assert.Equal(": Thanks for your report/suggestion!", boxes[2]);
-      Assert.Equal("\nIt crashes", StoredReport());
+      Assert.Equal("\nIt crashes", File.ReadAllText(StoredReport()));
     }
 
     [Fact]
