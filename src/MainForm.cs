@@ -20,6 +20,10 @@ namespace BugReporter
   {
     bool hasFile;
     string errorMessage;
+    // The fields as submitted, read on the UI thread for the worker.
+    string email;
+    string description;
+    string sampleFile;
 
     private System.ComponentModel.IContainer components = null;
     private Label labelEmail;
@@ -66,6 +70,9 @@ namespace BugReporter
       // upload or closes the form.
       buttonSubmit.Enabled = false;
       hasFile = textFile.TextLength > 0;
+      email = textEmail.Text;
+      description = textDescription.Text;
+      sampleFile = textFile.Text;
       
       StartProcess();
     }
@@ -85,7 +92,11 @@ namespace BugReporter
         {
           errorMessage = "Unexpected exception: " + ex.Message;
         }
-        BeginInvoke(new UploadFinishedDelegate(UpdateFinished));
+        // A dialog closed during the upload has nothing left to update.
+        if (IsHandleCreated)
+        {
+          BeginInvoke(new UploadFinishedDelegate(UpdateFinished));
+        }
       });
       processThread.Start();
     }
@@ -111,7 +122,7 @@ namespace BugReporter
     {
       string fileName = prefix + ".txt";
       // Email on the first line, description after it; an empty email leaves the first line blank.
-      string content = textEmail.Text + "\n" + textDescription.Text;
+      string content = email + "\n" + description;
       using (var stream = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(content)))
       {
         await client.Files.UploadAsync(folder + "/" + fileName, WriteMode.Overwrite.Instance, false, null, false, null, false, stream);
@@ -120,13 +131,13 @@ namespace BugReporter
 
     async Task ChunkUpload(DropboxClient client, string folder, string prefix)
     {
-      string filePath = textFile.Text;
+      string filePath = sampleFile;
       using (var stream = new System.IO.FileStream(filePath, System.IO.FileMode.Open, System.IO.FileAccess.Read))
       {
         var chunkSize = 128 * 1024;
 
         byte[] buffer = new byte[chunkSize];
-        var readOffset = 0;
+        long readOffset = 0;
         var lastProgress = 0;
         var total = stream.Length;
         string sessionId = null;

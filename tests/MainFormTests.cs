@@ -83,7 +83,7 @@ namespace BugReporter.Tests
       thread.IsBackground = true;
       thread.SetApartmentState(ApartmentState.STA);
       thread.Start();
-      Assert.True(thread.Join(TimeSpan.FromSeconds(60)), "the dialog is still open");
+      Assert.True(thread.Join(TimeSpan.FromMinutes(2)), "the dialog is still open");
     }
 
     static void Submit(Form form, string email, string description, string file = "")
@@ -179,6 +179,27 @@ namespace BugReporter.Tests
       Assert.Equal("\nWrong colours", File.ReadAllText(report));
       Assert.Equal(bytes, File.ReadAllBytes(Path.ChangeExtension(report, null) + "_my sample.mp4"));
       Assert.Equal(100, progress.Value);
+    }
+
+    [Fact]
+    public void SampleOverTwoGiBLandsWhole()
+    {
+      // Sparse zeros up to a last byte past 2 GiB, beyond what an int offset holds.
+      var sample = Path.Combine(root, "big.mp4");
+      Directory.CreateDirectory(root);
+      using (var file = File.Create(sample))
+      {
+        file.Seek(2L * 1024 * 1024 * 1024 + 6, SeekOrigin.Begin);
+        file.WriteByte(7);
+      }
+      Run(form => Submit(form, "", "Big sample", sample));
+      Assert.Equal(new[] { ": Thanks for your report/suggestion!" }, boxes);
+      using (var stored = File.OpenRead(Path.ChangeExtension(StoredReport(), null) + "_big.mp4"))
+      {
+        Assert.Equal(new FileInfo(sample).Length, stored.Length);
+        stored.Seek(-1, SeekOrigin.End);
+        Assert.Equal(7, stored.ReadByte());
+      }
     }
 
     [Fact]
