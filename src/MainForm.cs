@@ -36,7 +36,7 @@ namespace BugReporter
     private ProgressBar progressUpload;
     private TextBox textThanking;
     private Button buttonSubmit;
-    private OpenFileDialog openFileDialog1;
+    private OpenFileDialog openFileDialog;
 
     public MainForm()
     {
@@ -45,9 +45,9 @@ namespace BugReporter
 
     private void ButtonSelectFile_Click(object sender, EventArgs e)
     {
-      if (openFileDialog1.ShowDialog() == DialogResult.OK)
+      if (openFileDialog.ShowDialog() == DialogResult.OK)
       {
-        textFile.Text = openFileDialog1.FileName;
+        textFile.Text = openFileDialog.FileName;
       }
     }
 
@@ -180,8 +180,7 @@ namespace BugReporter
           // Posting only on a change limits UI messages to one per percent.
           if (progress != lastProgress)
           {
-            Object[] argss = {progress};
-            BeginInvoke(new UpdateDelegate(UpdateProgress), argss);
+            BeginInvoke(new UpdateDelegate(UpdateProgress), progress);
             lastProgress = progress;
           }
         }
@@ -206,8 +205,8 @@ namespace BugReporter
         const string ErrPrefix = "path/conflict/folder";
         // A conflict means the folder already exists, e.g. from an earlier report in the same
         // minute, so it counts as success.
-        var isRootFolder = e.Message.StartsWith(ErrPrefix);
-        if (isRootFolder)
+        var folderExists = e.Message.StartsWith(ErrPrefix);
+        if (folderExists)
           return true;
         errorMessage = "Create sample folder failed: " + e.Message;
         return false;
@@ -221,8 +220,8 @@ namespace BugReporter
       const string FolderPrefix = "/VideoConverterSamples/bugs_";
       var fileFolder = FolderPrefix + folderTime;
 
-      var res = await CreateFolder(client, fileFolder);
-      if (res)
+      var folderReady = await CreateFolder(client, fileFolder);
+      if (folderReady)
       {
         // The last ten characters of a GUID keep reports that share one folder apart.
         var filePrefix = Guid.NewGuid().ToString().Substring(26);
@@ -240,11 +239,11 @@ namespace BugReporter
     async Task<int> Run() {
       DropboxCertHelper.InitializeCertPinning();
 
-      var selectedWebRequestHandler = new WebRequestHandler();
+      var webRequestHandler = new WebRequestHandler();
       // Per read or write, in milliseconds; the 20-minute limit covers a whole request.
-      selectedWebRequestHandler.ReadWriteTimeout = 10000;
+      webRequestHandler.ReadWriteTimeout = 10000;
 
-      var httpClient = new HttpClient(selectedWebRequestHandler);
+      var httpClient = new HttpClient(webRequestHandler);
       httpClient.Timeout = TimeSpan.FromMinutes(20);
 
       try
@@ -289,7 +288,7 @@ namespace BugReporter
       progressUpload = new ProgressBar();
       textThanking = new TextBox();
       buttonSubmit = new Button();
-      openFileDialog1 = new OpenFileDialog();
+      openFileDialog = new OpenFileDialog();
       SuspendLayout();
 
       labelEmail.AutoSize = true;
@@ -360,7 +359,7 @@ namespace BugReporter
       buttonSubmit.UseVisualStyleBackColor = true;
       buttonSubmit.Click += new EventHandler(ButtonSubmit_Click);
 
-      openFileDialog1.Filter = "Video files|*.mp4;*.mov;*.webm;*.mkv;*.avi;*.m2ts;*.mpg;*.mpeg;*.wmv;*.asf;*.m4v;*.mxf;*.swf;*.flv;*.ogv;*.vob;*.3gp;*.3g2|All files|*.*";
+      openFileDialog.Filter = "Video files|*.mp4;*.mov;*.webm;*.mkv;*.avi;*.m2ts;*.mpg;*.mpeg;*.wmv;*.asf;*.m4v;*.mxf;*.swf;*.flv;*.ogv;*.vob;*.3gp;*.3g2|All files|*.*";
 
       AutoScaleDimensions = new SizeF(6F, 12F);
       AutoScaleMode = AutoScaleMode.Font;
