@@ -16,7 +16,7 @@ namespace BugReporter
   /// Dialog that validates a report, then uploads its text and optional sample file on a worker
   /// thread, offering a retry on failure.
   /// </summary>
-  public class MainForm : System.Windows.Forms.Form
+  public class MainForm : Form
   {
     bool hasFile;
     string errorMessage;
@@ -161,7 +161,7 @@ namespace BugReporter
             else
             {
               // The cursor offset is the count of bytes already sent.
-              var cursor = new UploadSessionCursor(sessionId, (ulong) (readOffset));
+              var cursor = new UploadSessionCursor(sessionId, (ulong) readOffset);
               if (readOffset + bytesRead >= total)
               {
                 await client.Files.UploadSessionFinishAsync(cursor, new CommitInfo(folder + "/" + filename), memStream);

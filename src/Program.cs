@@ -14,7 +14,7 @@ namespace BugReporter
       // Visual styles must be enabled before any control is created.
       Application.EnableVisualStyles();
       Application.SetCompatibleTextRenderingDefault(false);
-      Application.Run(new BugReporter.MainForm());
+      Application.Run(new MainForm());
     }
   }
 }
